@@ -4,16 +4,16 @@ namespace BTSServiceWindowsConditions
 {
     public class Conditions
     {
-        private const string semaphorePath = @"C:\Visual Studio Projects\BTSServiceWindows\SampleConsoleApplication\";
+        private const string semaphorePath = @"./";
 
         public bool EnableCondition()
         {
-            return File.Exists(@"C:\Visual Studio Projects\BTSServiceWindows\SampleConsoleApplication\semaphore_enable.txt");
+            return File.Exists(semaphorePath + "semaphore_enable.txt");
         }
 
         public bool DisableCondition()
         {
-            return File.Exists(@"C:\Visual Studio Projects\BTSServiceWindows\SampleConsoleApplication\semaphore_disable.txt");
+            return File.Exists(semaphorePath + "semaphore_disable.txt");
         }
     }
 }
