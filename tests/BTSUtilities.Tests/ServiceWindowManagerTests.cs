@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
-using Nordetra.BTSUtilities;
 using Xunit;
 
 namespace Nordetra.BTSUtilities.Tests
@@ -30,8 +28,9 @@ namespace Nordetra.BTSUtilities.Tests
 		// Writes a catalog of its own and a config holding the given entries, and starts a manager on them
 		private ServiceWindowManager Create(string catalog, string entries, bool logging = true)
 		{
-			File.WriteAllText(Path.Combine(Folder, "catalog" + Managers.Count + ".txt"), catalog);
-			File.WriteAllText(Path.Combine(Folder, "config.xml"), "<ServiceWindows connection=\"" + Path.Combine(Folder, "catalog" + Managers.Count + ".txt") + "\">" + entries + "</ServiceWindows>");
+			string CatalogFile = Path.Combine(Folder, "catalog" + Managers.Count + ".txt");
+			File.WriteAllText(CatalogFile, catalog);
+			File.WriteAllText(Path.Combine(Folder, "config.xml"), "<ServiceWindows connection=\"" + CatalogFile + "\">" + entries + "</ServiceWindows>");
 			ServiceWindowManager Manager = new ServiceWindowManager(Path.Combine(Folder, "config.xml"));
 			Manager.LoggingEnabled = logging;
 			Managers.Add(Manager);
