@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -82,24 +83,37 @@ namespace Nordetra.BTSUtilities.Tests
 					Assert.DoesNotContain("P/Long=False", Lines);
 					return Lines.Contains(State);
 				});
+			// A location that can't be switched yet is tried again at its next tick
+			Create("", "<ReceiveLocation port=\"P\" name=\"Late\" interval=\"100\" duration=\"60000\" />");
+			Thread.Sleep(500);
+			File.WriteAllText(Path.Combine(Folder, "catalog1.txt"), "P/Late=False\n");
+			WaitFor(() => Catalog().Contains("P/Late=True"));
+			// Locations switched while another one fails and discards its changes keep their new state
+			string Switched = string.Concat(Enumerable.Range(0, 20).Select(i => "P/L" + i + "=False\n"));
+			Create(Switched, string.Concat(Enumerable.Range(0, 20).Select(i => "<ReceiveLocation port=\"P\" name=\"L" + i + "\" interval=\"" + (100 + i * 10) + "\" duration=\"60000\" />")) +
+				"<ReceiveLocation port=\"P\" name=\"Missing\" interval=\"1\" duration=\"1\" />");
+			WaitFor(() => Catalog() == Switched.Replace("False", "True"));
 		}
 
 		[Fact]
 		public void LocationsThatMayNotRunAreNeverSwitched()
 		{
-			Create("P/A=False\nP/Inactive=False\nP/Later=False\nP/BadAssembly=False\nP/BadClass=False\n",
+			Create("P/A=False\nP/Inactive=False\nP/Later=False\nP/BadAssembly=False\nP/BadClass=False\nP/BadMethod=False\n",
 				"<ReceiveLocation port=\"P\" name=\"A\" interval=\"200\" duration=\"200\" />" +
 				"<ReceiveLocation port=\"P\" name=\"Inactive\" interval=\"100\" duration=\"60000\" active=\"false\" />" +
 				"<ReceiveLocation port=\"P\" name=\"Later\" interval=\"100\" duration=\"60000\" startAt=\"" + DateTime.Now.AddHours(1).ToString("HH:mm") + "\" />" +
 				"<ReceiveLocation port=\"P\" name=\"Missing\" interval=\"100\" duration=\"60000\" />" +
 				"<ReceiveLocation port=\"P\" name=\"BadAssembly\" interval=\"100\" duration=\"60000\" enableConditionAssembly=\"NoSuchAssembly\" enableConditionClass=\"C\" enableConditionMethod=\"M\" />" +
-				"<ReceiveLocation port=\"P\" name=\"BadClass\" interval=\"100\" duration=\"60000\" disableConditionAssembly=\"SampleConditions\" disableConditionClass=\"NoSuchClass\" disableConditionMethod=\"M\" />");
+				"<ReceiveLocation port=\"P\" name=\"BadClass\" interval=\"100\" duration=\"60000\" disableConditionAssembly=\"SampleConditions\" disableConditionClass=\"NoSuchClass\" disableConditionMethod=\"M\" />" +
+				"<ReceiveLocation port=\"P\" name=\"BadMethod\" interval=\"100\" duration=\"60000\" enableConditionAssembly=\"SampleConditions\" enableConditionClass=\"BTSServiceWindowsConditions.Conditions\" enableConditionMethod=\"NoSuchMethod\" />");
 			WaitFor(() => Catalog().Contains("P/A=True"));
 			WaitFor(() => Catalog().Contains("P/A=False"));
 			string Lines = "";
 			WaitFor(() => (Lines = Catalog()).Contains("P/A=True"));
-			Assert.Equal(new[] { "P/A=True", "P/Inactive=False", "P/Later=False", "P/BadAssembly=False", "P/BadClass=False" }, Lines.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
-			Assert.Equal(2, EventLog().Split(new[] { "Receive Location NOT created!" }, StringSplitOptions.None).Length - 1);
+			Assert.Equal(new[] { "P/A=True", "P/Inactive=False", "P/Later=False", "P/BadAssembly=False", "P/BadClass=False", "P/BadMethod=False" }, Lines.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+			Assert.Equal(3, EventLog().Split(new[] { "Receive Location NOT created!" }, StringSplitOptions.None).Length - 1);
+			// Every entry has the one source, whatever its message
+			Assert.DoesNotMatch("Source: (?!BTSServiceWindows\n)", EventLog());
 		}
 
 		[Fact]

@@ -135,13 +135,13 @@ namespace Nordetra.BTSUtilities
 				if (SetEnabledCondition)
 				{	
 					EnableConditionInstance = Activator.CreateInstance(t); 
-					EnableConditionMethod = t.GetMethod(MethodName); 
+					EnableConditionMethod = t.GetMethod(MethodName) ?? throw new MissingMethodException(ClassName, MethodName);
 					CheckEnableCondition = true;
 				}
 				else
 				{	
 					DisableConditionInstance = Activator.CreateInstance(t); 
-					DisableConditionMethod = t.GetMethod(MethodName); 
+					DisableConditionMethod = t.GetMethod(MethodName) ?? throw new MissingMethodException(ClassName, MethodName);
 					CheckDisableCondition = true;
 				}
 
@@ -157,12 +157,8 @@ namespace Nordetra.BTSUtilities
 		
 		private void Log(string message)
 		{
-			string ShortMessage;
-
 			message = "ServiceWindows: (" + this.Port + ":" + this.Name + ") " + message;
-			ShortMessage = message;
-			if (ShortMessage.Length > 200) ShortMessage = ShortMessage.Substring(0,195) + "... more...";
-			EventLog.WriteEntry(ShortMessage, message);
+			EventLog.WriteEntry("BTSServiceWindows", message);
 		}
 
 		public void Enable()
@@ -211,17 +207,23 @@ namespace Nordetra.BTSUtilities
 		}
 
 		// Helper method to turn RLoc on/off
+		// The locations share one BTSConfig, so one at a time changes and saves it
 		private void SetState(bool state)
 		{
-			try
+			lock (BTSConfig)
 			{
-				BTSConfig.ReceivePorts[Port].ReceiveLocations[Name].Enable = state;
-				BTSConfig.SaveChanges();
-			}
-			catch(Exception e)
-			{
-				BTSConfig.DiscardChanges();
-				throw new Exception("Unable to save BTS Explore OM changes.", e);
+				try
+				{
+					BTSConfig.ReceivePorts[Port].ReceiveLocations[Name].Enable = state;
+					BTSConfig.SaveChanges();
+				}
+				catch(Exception e)
+				{
+					// Keep the timer running, so the next tick tries again
+					Timer.Enabled = true;
+					BTSConfig.DiscardChanges();
+					throw new Exception("Unable to save BTS Explore OM changes.", e);
+				}
 			}
 		}
 	}

@@ -38,7 +38,7 @@ namespace Nordetra.BTSUtilities
 				throw new Exception("Unable to load config file. Error: " + e.Message);
 			}
 
-			EventLog.WriteEntry("ServiceWindowManager loading config file " + config, "");
+			EventLog.WriteEntry("BTSServiceWindows", "ServiceWindowManager loading config file " + config);
 
 			// Connect to the BizTalk Explore OM/Management database
 			try
@@ -94,8 +94,8 @@ namespace Nordetra.BTSUtilities
 						node.Attributes["enableConditionMethod"].Value, true)
 						)
 					{
-						EventLog.WriteEntry("BTSServiceWindows: Receive Location NOT created!", 
-							"Unable to create object for EnableLocation of " + RLoc.Port + ":" + RLoc.Name +". Is the condition assembly specified in the configuration file in the GAC?", 
+						EventLog.WriteEntry("BTSServiceWindows", 
+							"Receive Location NOT created! Unable to create object for EnableLocation of " + RLoc.Port + ":" + RLoc.Name +". Is the condition assembly specified in the configuration file in the GAC?", 
 							EventLogEntryType.Error);
 						
 						ErrorInCondition = true;
@@ -112,8 +112,8 @@ namespace Nordetra.BTSUtilities
 						node.Attributes["disableConditionMethod"].Value, false)
 						)
 					{
-						EventLog.WriteEntry("BTSServiceWindows: Receive Location NOT created!", 
-							"Unable to create object for DisableLocation of " + RLoc.Port + ":" + RLoc.Name +". Is the condition assembly specified in the configuration file in the GAC?", 
+						EventLog.WriteEntry("BTSServiceWindows", 
+							"Receive Location NOT created! Unable to create object for DisableLocation of " + RLoc.Port + ":" + RLoc.Name +". Is the condition assembly specified in the configuration file in the GAC?", 
 							EventLogEntryType.Error);
 						
 						ErrorInCondition = true;
@@ -134,7 +134,7 @@ namespace Nordetra.BTSUtilities
 			{
 				RLoc.Enable();
 			}
-			EventLog.WriteEntry("ServiceWindowManager Started Processing", "");
+			EventLog.WriteEntry("BTSServiceWindows", "ServiceWindowManager Started Processing");
 		}
 
 		// Stops all the RLoc timers
