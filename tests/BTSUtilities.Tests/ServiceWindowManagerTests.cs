@@ -39,11 +39,17 @@ namespace Nordetra.BTSUtilities.Tests
 			return Manager;
 		}
 
+		// The catalog of the newest manager
+		private string CatalogFile()
+		{
+			return Path.Combine(Folder, "catalog" + (Managers.Count - 1) + ".txt");
+		}
+
 		private string Catalog()
 		{
 			try
 			{
-				return File.ReadAllText(Path.Combine(Folder, "catalog" + (Managers.Count - 1) + ".txt"));
+				return File.ReadAllText(CatalogFile());
 			}
 			catch (IOException)
 			{
@@ -86,7 +92,7 @@ namespace Nordetra.BTSUtilities.Tests
 			// A location that can't be switched yet is tried again at its next tick
 			Create("", "<ReceiveLocation port=\"P\" name=\"Late\" interval=\"100\" duration=\"60000\" />");
 			Thread.Sleep(500);
-			File.WriteAllText(Path.Combine(Folder, "catalog1.txt"), "P/Late=False\n");
+			File.WriteAllText(CatalogFile(), "P/Late=False\n");
 			WaitFor(() => Catalog().Contains("P/Late=True"));
 			// Locations switched while another one fails and discards its changes keep their new state
 			string Switched = string.Concat(Enumerable.Range(0, 20).Select(i => "P/L" + i + "=False\n"));
