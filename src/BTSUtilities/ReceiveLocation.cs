@@ -176,11 +176,11 @@ namespace Nordetra.BTSUtilities
 		// is run and the start time is reached
 		public void SetStartTime(String startTime)
 		{
-			bool NewState;
+			bool PreviousState;
 			TimeSpan ts;
 
 			// Determine the state of the timer
-			NewState = Timer.Enabled;
+			PreviousState = Timer.Enabled;
 
 			// Turn off the timer
 			Timer.Enabled = false;
@@ -203,7 +203,7 @@ namespace Nordetra.BTSUtilities
 				Log("Waiting " + ts.ToString() + " to start processing location ");
 			
 			// Set the timer back to what it was before
-			Timer.Enabled = NewState;
+			Timer.Enabled = PreviousState;
 		}
 
 		// Helper method to turn RLoc on/off
